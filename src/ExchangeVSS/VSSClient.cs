@@ -1,7 +1,6 @@
 using System;
 using DalnoVan.VssHelperWrappers;
 using System.ServiceProcess;
-using DalnoVan.Exchange2010;
 using System.Collections;
 using System.Runtime.InteropServices;
 using DalnoVan.Diagnostics.Interfaces;
@@ -212,8 +211,8 @@ namespace DalnoVan.ExchangeVSS
             else
             {
                 DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { "" }, "Windows Reduced VSS");
-                helper = new VssXpWrapper();
             }
+            helper = new VssXpWrapper();
         }
 
         /// <summary>
