@@ -275,9 +275,9 @@ namespace DalnoVan.VSSXP
         }
 
         /// <summary>
-        /// Opens a restore session for a backup's two documents.
+        /// Opens a restore session for a backup's two documents, and gives the volume restored to.
         /// </summary>
-        public uint VssExchangeRestore(ref int index, string backupComponentsXML, string writerMetadataXML, string volume)
+        public uint VssExchangeRestore(ref int index, string backupComponentsXML, string writerMetadataXML, ref string volume)
         {
             XElement backup;
             XElement metadata;
@@ -313,6 +313,7 @@ namespace DalnoVan.VSSXP
 
             index = nextIndex++;
             restoreSessions[index] = backup;
+            volume = (string)backup.Element("SNAPSHOT").Attribute("volume");
             return 0;
         }
 

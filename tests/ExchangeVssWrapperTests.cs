@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Text;
 using DalnoVan.ExchangeVSS;
 using DalnoVan.VssHelperWrappers;
 using Xunit;
@@ -83,6 +84,13 @@ namespace DalnoVan.ExchangeVSS.Tests
                 Assert.True(restoreIndex >= 0);
                 wrapper.PostRestoreExchangeBackup(restoreIndex);
             }
+
+            // The helper wrapper hands on the restored volume
+            string volume;
+            int helperIndex;
+            new VssXpWrapper().VssExchangeRestore(out helperIndex, File.ReadAllText(backupComponents, Encoding.Unicode),
+                File.ReadAllText(writerMetadata, Encoding.Unicode), out volume);
+            Assert.Equal("/", volume);
         }
 
         [Fact]
@@ -96,7 +104,7 @@ namespace DalnoVan.ExchangeVSS.Tests
                 Hashtable drives;
                 Assert.False(wrapper.CreateExchangeBackup(out index, out drives, Path.Combine(store, "b.xml"), Path.Combine(store, "w.xml"), VSS_BACKUP_TYPE.VSS_BT_FULL));
 
-                wrapper.RestoreExchangeBackup(out index, notADocument, notADocument);
+                Assert.False(wrapper.RestoreExchangeBackup(out index, notADocument, notADocument));
                 Assert.Equal(-1, index);
             }
         }

@@ -32,6 +32,7 @@ namespace DalnoVan.ExchangeVSS.Tests
             VSSClient.StartVssService();
             VSSClient client = VSSClient.GetInstance();
             Assert.NotNull(client);
+            Assert.Same(client, VSSClient.GetInstance());
             client.Dispose();
         }
 
@@ -78,6 +79,10 @@ namespace DalnoVan.ExchangeVSS.Tests
             try
             {
                 System.Exception error = Assert.ThrowsAny<System.Exception>(() => client.CreateVssVolume(new ArrayList { "/no/such/volume" }));
+                Assert.Equal("VSS_E_OBJECT_NOT_FOUND", error.Message);
+
+                // A good volume after the missing one does not hide the error
+                error = Assert.ThrowsAny<System.Exception>(() => client.CreateVssVolume(new ArrayList { "/no/such/volume", "/" }));
                 Assert.Equal("VSS_E_OBJECT_NOT_FOUND", error.Message);
             }
             finally

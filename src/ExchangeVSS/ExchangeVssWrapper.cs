@@ -102,6 +102,7 @@ namespace DalnoVan.ExchangeVSS
             {
                 DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.Verbose, new[] { volume }, "Thread name: " + System.Threading.Thread.CurrentThread.Name, e.Message, e.StackTrace);
                 helper.ReleaseVSSCopy(index);
+                throw;
             }
 
             volumes.Add(volume, vssVol);
@@ -317,10 +318,10 @@ namespace DalnoVan.ExchangeVSS
             }
 
             string volname = string.Empty;
-            helper.VssExchangeRestore(out index, backupComponentsXML,
+            uint result = helper.VssExchangeRestore(out index, backupComponentsXML,
                 writerMetadataXML, out volname);
 
-            return true;
+            return result == 0;
         }
 
         public void PostRestoreExchangeBackup(int index)

@@ -116,7 +116,7 @@ namespace DalnoVan.ExchangeVSS
         {
             if (IsVssServiceRunning() && vssclient == null)
                 vssclient = new VSSClient();
-            else
+            else if (!IsVssServiceRunning())
                 vssclient = null;
             return vssclient;
         }
@@ -143,7 +143,7 @@ namespace DalnoVan.ExchangeVSS
 
                         lhResult = helper.AddVolume(volume);
 
-                        if (IsHereErrors(lhResult))
+                        if (lhResult != 0)
                         {
                             break;
                         }

@@ -104,7 +104,7 @@ namespace DalnoVan.VssHelperWrappers
         {
             index = -1;
             volume = string.Empty;
-            uint result = helper.VssExchangeRestore(ref index, backupComponentsXML, writerMetadataXML, volume);
+            uint result = helper.VssExchangeRestore(ref index, backupComponentsXML, writerMetadataXML, ref volume);
             return result;
         }
 
