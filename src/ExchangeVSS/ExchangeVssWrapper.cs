@@ -168,7 +168,7 @@ namespace DalnoVan.ExchangeVSS
             return res;
         }
 
-        private bool IsMapToDrive(string driveLetter)
+        private bool IsDriveFree(string driveLetter)
         {
             bool bRes = false;
             StringBuilder sLogical = new StringBuilder(1024);
@@ -186,7 +186,7 @@ namespace DalnoVan.ExchangeVSS
             StringBuilder sLogical = new StringBuilder(1024);
             QueryDosDevice(driveLetter, sLogical, 1024);
 
-            if (IsMapToDrive(driveLetter))
+            if (IsDriveFree(driveLetter))
             {
                 bRes = false;
             }
@@ -197,7 +197,7 @@ namespace DalnoVan.ExchangeVSS
         private void MapVssVolumeToDrive(string volumename)
         {
             int chLetter = Convert.ToInt16('Z');
-            while (!IsMapToDrive((char)chLetter + ":")) chLetter--;
+            while (!IsDriveFree((char)chLetter + ":")) chLetter--;
             if (MapVolumeToDrive((char)chLetter + ":", volumename.ToUpper()))
             {
                 string driveLetter = (char) chLetter + @":\";
@@ -205,7 +205,7 @@ namespace DalnoVan.ExchangeVSS
             }
         }
 
-        private bool UnmapFolderFromDrive(string driveLetter, string volumeName)
+        private bool UnmapVolumeFromDrive(string driveLetter, string volumeName)
         {
             return DefineDosDevice(DDD_REMOVE_DEFINITION, driveLetter, volumeName);
         }
@@ -223,7 +223,7 @@ namespace DalnoVan.ExchangeVSS
                 {
                     string driveLetter = entry.Value.ToString();
                     string volumeName = entry.Key.ToString();
-                    UnmapFolderFromDrive(driveLetter.ToUpper().Replace(@"\", ""), volumeName);
+                    UnmapVolumeFromDrive(driveLetter.ToUpper().Replace(@"\", ""), volumeName);
                 }    
             } finally
             {

@@ -19,7 +19,7 @@ namespace DalnoVan.ExchangeVSS
         // Application constants
         private const string VssServiceName = "VSS";
         private const string McpServiceName = "SwPrv";
-        private Hashtable shadowVoulumesMap = new Hashtable();
+        private Hashtable shadowVolumesMap = new Hashtable();
 
         [DllImport("kernel32.dll")]
         static extern bool DefineDosDevice(uint dwFlags, string lpDeviceName, string lpTargetPath);
@@ -90,19 +90,19 @@ namespace DalnoVan.ExchangeVSS
         {
             try
             {
-                string vssVolume;
-                string shadowVol;
-                foreach (DictionaryEntry map in shadowVoulumesMap)
+                string driveLetter;
+                string volumeName;
+                foreach (DictionaryEntry map in shadowVolumesMap)
                 {
-                    vssVolume = map.Value.ToString();
-                    shadowVol = map.Key.ToString();
-                    UnmapFolderFromDrive(vssVolume.ToUpper().Replace("\\", ""), shadowVol);
+                    driveLetter = map.Value.ToString();
+                    volumeName = map.Key.ToString();
+                    UnmapVolumeFromDrive(driveLetter.ToUpper().Replace("\\", ""), volumeName);
                 }
             } finally
             {
                 ReleaseVss();
 
-                shadowVoulumesMap = new Hashtable();
+                shadowVolumesMap = new Hashtable();
                 vssclient = null;
             }
         }
@@ -132,7 +132,7 @@ namespace DalnoVan.ExchangeVSS
             bool sucsees = false;
             DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { volumes }, "");
             UInt64 lhResult = 0;
-            string volumeName = "";
+            string errorName = "";
             int retryCount = 0;
             int maxRetries = 6;
             try
@@ -153,10 +153,10 @@ namespace DalnoVan.ExchangeVSS
                     {
                         lhResult = helper.CreateVssVolume();
 
-                        if (!IsHereErrors(lhResult))
+                        if (!IsRetryableError(lhResult))
                         {
-                            volumeName = CheckError(lhResult);
-                            if (volumeName == "")
+                            errorName = CheckError(lhResult);
+                            if (errorName == "")
                             {
                                 LoadAllVolumes();
                                 sucsees = true;
@@ -164,7 +164,7 @@ namespace DalnoVan.ExchangeVSS
                         }
                     }
 
-                    if (!IsHereErrors(lhResult))
+                    if (!IsRetryableError(lhResult))
                     {
                         break;
                     }
@@ -180,17 +180,17 @@ namespace DalnoVan.ExchangeVSS
                     }
                 }
 
-                volumeName = CheckError(lhResult);
-                if (volumeName != "")
+                errorName = CheckError(lhResult);
+                if (errorName != "")
                 {
-                    DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { volumes }, "VSS_ERROR: " + volumeName);
-                    throw new Exception(volumeName);
+                    DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { volumes }, "VSS_ERROR: " + errorName);
+                    throw new Exception(errorName);
                 }
             }
             catch (Exception m)
             {
-                DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { volumes }, "VSS_ERROR: " + volumeName, m.Message, m.StackTrace);
-                throw new Exception(volumeName, m);
+                DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { volumes }, "VSS_ERROR: " + errorName, m.Message, m.StackTrace);
+                throw new Exception(errorName, m);
             }
             return sucsees;
         }
@@ -221,15 +221,15 @@ namespace DalnoVan.ExchangeVSS
         private void LoadAllVolumes()
         {
             string volume = "";
-            string snapshotId = "";
+            string vssVolume = "";
             try
             {
                 helper.Reset();
                 while (helper.NextVolume())
                 {
-                    helper.GetCurrentVolume(ref volume, ref snapshotId);
-                    volumes.Add(volume.ToUpper(), snapshotId.ToUpper());
-                    MapVssVolumeToDrive(snapshotId.ToUpper());
+                    helper.GetCurrentVolume(ref volume, ref vssVolume);
+                    volumes.Add(volume.ToUpper(), vssVolume.ToUpper());
+                    MapVssVolumeToDrive(vssVolume.ToUpper());
                 }
             }
             catch (Exception m)
@@ -412,7 +412,7 @@ namespace DalnoVan.ExchangeVSS
         /// <returns>Drive Letter.</returns>
         public string GetVssDriveMap(string volumeName)
         {
-            return (string)shadowVoulumesMap[volumeName.ToUpper()];
+            return (string)shadowVolumesMap[volumeName.ToUpper()];
         }
 
         /// <summary>
@@ -445,26 +445,26 @@ namespace DalnoVan.ExchangeVSS
             DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { sucsees }, "");
             bool returnResult = false;
             UInt64 lhResult = 0;
-            String volumeName = "";
+            String errorName = "";
             try
             {
 
 
                 lhResult = helper.ReleaseVssVolume(sucsees);
 
-                volumeName = CheckError(lhResult);
-                if (volumeName != "")
+                errorName = CheckError(lhResult);
+                if (errorName != "")
                 {
-                    DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { sucsees }, "Thread name: " + Thread.CurrentThread.Name + " VSS_ERROR: " + volumeName);
-                    throw new Exception(volumeName);
+                    DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { sucsees }, "Thread name: " + Thread.CurrentThread.Name + " VSS_ERROR: " + errorName);
+                    throw new Exception(errorName);
                 }
 
                 returnResult = true;
             }
             catch (Exception m)
             {
-                DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { sucsees }, "Thread name: " + Thread.CurrentThread.Name + " VSS_ERROR: " + volumeName, m.Message, m.StackTrace);
-                throw new Exception(volumeName, m);
+                DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { sucsees }, "Thread name: " + Thread.CurrentThread.Name + " VSS_ERROR: " + errorName, m.Message, m.StackTrace);
+                throw new Exception(errorName, m);
             }
 
             return returnResult;
@@ -479,22 +479,22 @@ namespace DalnoVan.ExchangeVSS
             DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { "" }, "");
 
             UInt64 lhResult = 0;
-            string volumeName = "";
+            string errorName = "";
             try
             {
                 lhResult = helper.ReleaseVssVolume(true);
 
                 helper.Reset();
 
-                volumeName = CheckError(lhResult);
-                if (volumeName != "")
+                errorName = CheckError(lhResult);
+                if (errorName != "")
                 {                    
-                    DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { "" }, "Thread name: " + Thread.CurrentThread.Name + " VSS_ERROR: " + volumeName);
+                    DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { "" }, "Thread name: " + Thread.CurrentThread.Name + " VSS_ERROR: " + errorName);
                 }
             }
             catch (Exception m)
             {
-                DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { "" }, "Thread name: " + Thread.CurrentThread.Name + " VSS_ERROR: " + volumeName, m.Message, m.StackTrace);
+                DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { "" }, "Thread name: " + Thread.CurrentThread.Name + " VSS_ERROR: " + errorName, m.Message, m.StackTrace);
             }
 
         }
@@ -507,7 +507,7 @@ namespace DalnoVan.ExchangeVSS
         {
             DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { volumename }, "");
             int driveLetterInt = Convert.ToInt16('Z');
-            while (IsMapToDrive(Convert.ToChar(driveLetterInt) + ":") == false)
+            while (IsDriveFree(Convert.ToChar(driveLetterInt) + ":") == false)
             {
                 driveLetterInt--;
             }
@@ -515,16 +515,16 @@ namespace DalnoVan.ExchangeVSS
             if (MapVolumeToDrive(Convert.ToChar(driveLetterInt) + ":", volumename.ToUpper()))
             {
                 string strDriveLetter = Convert.ToChar(driveLetterInt) + ":\\";
-                shadowVoulumesMap.Add(volumename.ToUpper(), strDriveLetter.ToUpper());
+                shadowVolumesMap.Add(volumename.ToUpper(), strDriveLetter.ToUpper());
             }
         }
 
         /// <summary>
-        /// Function to Check for Errors.
+        /// Function to Check for Errors after which the snapshot is tried again.
         /// </summary>
         /// <param name="hResult">Result of the function</param>
-        /// <returns>True if error else</returns>
-        private bool IsHereErrors(UInt64 hResult)
+        /// <returns>True if the error is worth a retry else False</returns>
+        private bool IsRetryableError(UInt64 hResult)
         {
             bool results = false;
             switch (hResult)
@@ -701,7 +701,7 @@ namespace DalnoVan.ExchangeVSS
             bool functionsResult = false;
             returnStr = new StringBuilder(1024);
             QueryDosDevice(driveLetter, returnStr, 1024);
-            if (IsMapToDrive(driveLetter))
+            if (IsDriveFree(driveLetter))
             {
                 functionsResult = false;
             }
@@ -716,7 +716,7 @@ namespace DalnoVan.ExchangeVSS
         /// </summary>
         /// <param name="driveLetter">Input Drive.</param>
         /// <returns>True if no device is defined for the drive.</returns>
-        private bool IsMapToDrive(string driveLetter)
+        private bool IsDriveFree(string driveLetter)
         {
             bool functionResults = false;
             StringBuilder returnStr;
@@ -737,7 +737,7 @@ namespace DalnoVan.ExchangeVSS
         /// <param name="driveLetter">Input Drive.</param>
         /// <param name="volumeName">Input Volume.</param>
         /// <returns>True if Unmap is success else false.</returns>
-        private bool UnmapFolderFromDrive(string driveLetter, string volumeName)
+        private bool UnmapVolumeFromDrive(string driveLetter, string volumeName)
         {
             bool functionResults = DefineDosDevice(DDD_REMOVE_DEFINITION, driveLetter, volumeName);
             return functionResults;
