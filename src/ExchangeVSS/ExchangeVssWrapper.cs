@@ -196,11 +196,11 @@ namespace DalnoVan.ExchangeVSS
 
         private void MapVssVolumeToDrive(string volumename)
         {
-            int chLetter = Convert.ToInt16('Z');
-            while (!IsDriveFree((char)chLetter + ":")) chLetter--;
-            if (MapVolumeToDrive((char)chLetter + ":", volumename.ToUpper()))
+            char chLetter = 'Z';
+            while (!IsDriveFree(chLetter + ":")) chLetter--;
+            if (MapVolumeToDrive(chLetter + ":", volumename.ToUpper()))
             {
-                string driveLetter = (char) chLetter + @":\";
+                string driveLetter = chLetter + @":\";
                 shadowVolumesMap.Add(volumename.ToUpper(), driveLetter.ToUpper());
             }
         }

@@ -176,7 +176,7 @@ namespace DalnoVan.ExchangeVSS
 
                     if (retryCount < maxRetries)
                     {
-                        System.Threading.Thread.Sleep(retryCount * 5000);
+                        Thread.Sleep(retryCount * 5000);
                     }
                 }
 
@@ -506,15 +506,15 @@ namespace DalnoVan.ExchangeVSS
         private void MapVssVolumeToDrive(string volumename)
         {
             DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { volumename }, "");
-            int driveLetterInt = Convert.ToInt16('Z');
-            while (IsDriveFree(Convert.ToChar(driveLetterInt) + ":") == false)
+            char driveLetter = 'Z';
+            while (IsDriveFree(driveLetter + ":") == false)
             {
-                driveLetterInt--;
+                driveLetter--;
             }
 
-            if (MapVolumeToDrive(Convert.ToChar(driveLetterInt) + ":", volumename.ToUpper()))
+            if (MapVolumeToDrive(driveLetter + ":", volumename.ToUpper()))
             {
-                string strDriveLetter = Convert.ToChar(driveLetterInt) + ":\\";
+                string strDriveLetter = driveLetter + ":\\";
                 shadowVolumesMap.Add(volumename.ToUpper(), strDriveLetter.ToUpper());
             }
         }
@@ -686,7 +686,7 @@ namespace DalnoVan.ExchangeVSS
                     functionResult = "VSS_UNKNOWN HRESULT:" + string.Format("{0:x}", hResult);
                     break;
             }
-            return functionResult; ;
+            return functionResult;
         }
 
         /// <summary>
@@ -739,8 +739,7 @@ namespace DalnoVan.ExchangeVSS
         /// <returns>True if Unmap is success else false.</returns>
         private bool UnmapVolumeFromDrive(string driveLetter, string volumeName)
         {
-            bool functionResults = DefineDosDevice(DDD_REMOVE_DEFINITION, driveLetter, volumeName);
-            return functionResults;
+            return DefineDosDevice(DDD_REMOVE_DEFINITION, driveLetter, volumeName);
 
         }
     }

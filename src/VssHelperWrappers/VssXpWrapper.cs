@@ -104,14 +104,12 @@ namespace DalnoVan.VssHelperWrappers
         {
             index = -1;
             volume = string.Empty;
-            uint result = helper.VssExchangeRestore(ref index, backupComponentsXML, writerMetadataXML, ref volume);
-            return result;
+            return helper.VssExchangeRestore(ref index, backupComponentsXML, writerMetadataXML, ref volume);
         }
 
         public uint VssExchangePostRestore(int index)
         {
-            uint result = helper.VssExchangePostRestore(index);
-            return result;
+            return helper.VssExchangePostRestore(index);
         }
     }
 }
