@@ -1,7 +1,6 @@
 /* Stand-in for Windows' kernel32 DOS device calls, DefineDosDevice and QueryDosDevice.
  * It keeps a table of DOS device names and their targets in process memory.
- * The build compiles it as kernel32.dll.so, with Kernel32.dll.so a link to it, so that both
- * DllImport names share one table. */
+ * The build compiles it as kernel32.dll.so. */
 #include <stdlib.h>
 #include <string.h>
 

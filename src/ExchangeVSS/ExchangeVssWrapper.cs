@@ -26,7 +26,7 @@ namespace DalnoVan.ExchangeVSS
 
         [DllImport("kernel32.dll")]
         static extern bool DefineDosDevice(uint dwFlags, string lpDeviceName, string lpTargetPath);
-        [DllImport("Kernel32.dll")]
+        [DllImport("kernel32.dll")]
         static extern uint QueryDosDevice(string lpDeviceName, StringBuilder lpTargetPath, uint ucchMax);
 
         private Hashtable shadowVolumesMap = new Hashtable();

@@ -23,7 +23,7 @@ namespace DalnoVan.ExchangeVSS
 
         [DllImport("kernel32.dll")]
         static extern bool DefineDosDevice(uint dwFlags, string lpDeviceName, string lpTargetPath);
-        [DllImport("Kernel32.dll")]
+        [DllImport("kernel32.dll")]
         static extern uint QueryDosDevice(string lpDeviceName, StringBuilder lpTargetPath, uint ucchMax);
         internal const uint DDD_RAW_TARGET_PATH = 0x00000001;
         internal const uint DDD_REMOVE_DEFINITION = 0x00000002;
