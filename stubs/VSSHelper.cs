@@ -104,14 +104,14 @@ namespace DalnoVan.VSSXP
         /// <summary>
         /// Gives the current volume of the current set and its snapshot device.
         /// </summary>
-        public bool GetCurrentVolume(ref string orginalVolume, ref string vssVolume)
+        public bool GetCurrentVolume(ref string originalVolume, ref string vssVolume)
         {
             if (currentSet == null || currentPosition < 0 || currentPosition >= currentSet.Count)
             {
                 return false;
             }
             string[] pair = (string[])currentSet[currentPosition];
-            orginalVolume = pair[0];
+            originalVolume = pair[0];
             vssVolume = pair[1];
             return true;
         }

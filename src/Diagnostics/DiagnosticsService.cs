@@ -51,7 +51,7 @@ namespace DalnoVan.Diagnostics.Interfaces
         /// <param name="level">Level of the report</param>
         /// <param name="parameters">Parameters of the reporting method</param>
         /// <param name="messages">Messages</param>
-        public void ReportDiaganostigInformation(DiagnosticLevel level, object[] parameters, params string[] messages)
+        public void ReportDiagnosticInformation(DiagnosticLevel level, object[] parameters, params string[] messages)
         {
             MethodBase caller = new StackFrame(1).GetMethod();
             string where = caller == null ? "?" : caller.DeclaringType.Name + "." + caller.Name;

@@ -41,7 +41,7 @@ namespace DalnoVan.ExchangeVSS
         /// </summary>
         public ExchangeVssWrapper()
         {
-            DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.Verbose, new[] { "Windows XP VSS" }, "Thread name: " + System.Threading.Thread.CurrentThread.Name);
+            DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.Verbose, new[] { "Windows XP VSS" }, "Thread name: " + System.Threading.Thread.CurrentThread.Name);
 
             helper = new VssXpWrapper();
             volumes = new Hashtable();
@@ -57,7 +57,7 @@ namespace DalnoVan.ExchangeVSS
         /// <returns></returns>
         public string GetVSSFile(string file)
         {
-            DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.Verbose, new[] { file }, "Thread name: " + System.Threading.Thread.CurrentThread.Name);
+            DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.Verbose, new[] { file }, "Thread name: " + System.Threading.Thread.CurrentThread.Name);
 
             string volume = GetVolumeFromFile(file);
 
@@ -77,7 +77,7 @@ namespace DalnoVan.ExchangeVSS
         /// <returns></returns>
         private string GetVolumeFromFile(string filename)
         {
-            DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.Verbose, new[] { filename }, "Thread name: " + System.Threading.Thread.CurrentThread.Name);
+            DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.Verbose, new[] { filename }, "Thread name: " + System.Threading.Thread.CurrentThread.Name);
             return Directory.GetDirectoryRoot(filename);
         }
 
@@ -88,7 +88,7 @@ namespace DalnoVan.ExchangeVSS
         /// <returns></returns>
         private int CreateVSSCopy(string volume)
         {
-            DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.Verbose, new[] { volume }, "Thread name: " + System.Threading.Thread.CurrentThread.Name);
+            DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.Verbose, new[] { volume }, "Thread name: " + System.Threading.Thread.CurrentThread.Name);
 
             int result = 0;
             int index = -1;
@@ -100,7 +100,7 @@ namespace DalnoVan.ExchangeVSS
             }
             catch (Exception e)
             {
-                DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.Verbose, new[] { volume }, "Thread name: " + System.Threading.Thread.CurrentThread.Name, e.Message, e.StackTrace);
+                DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.Verbose, new[] { volume }, "Thread name: " + System.Threading.Thread.CurrentThread.Name, e.Message, e.StackTrace);
                 helper.ReleaseVSSCopy(index);
                 throw;
             }
@@ -118,7 +118,7 @@ namespace DalnoVan.ExchangeVSS
         /// <returns></returns>
         public int Finalize(string file)
         {
-            DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.Verbose, new[] { file }, "Thread name: " + System.Threading.Thread.CurrentThread.Name);
+            DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.Verbose, new[] { file }, "Thread name: " + System.Threading.Thread.CurrentThread.Name);
 
             int result = 0;
             string volume = GetVolumeFromFile(file);
@@ -136,7 +136,7 @@ namespace DalnoVan.ExchangeVSS
 
         public int Finalize()
         {
-            DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.Verbose, new object[] { }, "Thread name: " + System.Threading.Thread.CurrentThread.Name);
+            DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.Verbose, new object[] { }, "Thread name: " + System.Threading.Thread.CurrentThread.Name);
 
             int result = 0;
             ArrayList volumesToRemove = new ArrayList();
@@ -261,13 +261,13 @@ namespace DalnoVan.ExchangeVSS
                     affectedVolumes.Add(volume);
                 }
 
-                DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.Verbose, new object[] { }, "Snapshot creation...");
+                DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.Verbose, new object[] { }, "Snapshot creation...");
 
                 helper.CreateVssExchangeCopy("", ref index, out vssVols, backupType,
                     backupComponentsXMLFilename, writerMetadataXMLFilename);
 
-                DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.Verbose, new object[] { }, "Finished.");
-                DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.Verbose, new object[] { }, String.Format("Created VSS volumes count: {0}", vssVols.Length));
+                DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.Verbose, new object[] { }, "Finished.");
+                DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.Verbose, new object[] { }, String.Format("Created VSS volumes count: {0}", vssVols.Length));
 
                 for (int i = 0, j = 0; i < metadata.component_affected_volumes.Length; ++i)
                 {
@@ -280,13 +280,13 @@ namespace DalnoVan.ExchangeVSS
                         drives.Add(key, drive);
                         ++j;
 
-                        DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.Verbose, new object[] { }, String.Format("Added {0} as drive {1}.", key, drive));
+                        DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.Verbose, new object[] { }, String.Format("Added {0} as drive {1}.", key, drive));
                     }
                 }
             }
             catch (Exception ex)
             {
-                DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.Verbose, new object[] { }, "Call 'CreateVssExchangeCopy' is failed.", ex.Message, ex.StackTrace);
+                DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.Verbose, new object[] { }, "Call 'CreateVssExchangeCopy' is failed.", ex.Message, ex.StackTrace);
                 result = false;
             }
 

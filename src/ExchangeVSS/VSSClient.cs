@@ -129,8 +129,8 @@ namespace DalnoVan.ExchangeVSS
         /// <param name="volumes">the volms to be included in snpshot</param>
         public bool CreateVssVolume(ArrayList volumes)
         {
-            bool sucsees = false;
-            DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { volumes }, "");
+            bool success = false;
+            DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.Trace, new Object[] { volumes }, "");
             UInt64 lhResult = 0;
             string errorName = "";
             int retryCount = 0;
@@ -159,7 +159,7 @@ namespace DalnoVan.ExchangeVSS
                             if (errorName == "")
                             {
                                 LoadAllVolumes();
-                                sucsees = true;
+                                success = true;
                             }
                         }
                     }
@@ -183,16 +183,16 @@ namespace DalnoVan.ExchangeVSS
                 errorName = CheckError(lhResult);
                 if (errorName != "")
                 {
-                    DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { volumes }, "VSS_ERROR: " + errorName);
+                    DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.Trace, new Object[] { volumes }, "VSS_ERROR: " + errorName);
                     throw new Exception(errorName);
                 }
             }
             catch (Exception m)
             {
-                DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { volumes }, "VSS_ERROR: " + errorName, m.Message, m.StackTrace);
+                DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.Trace, new Object[] { volumes }, "VSS_ERROR: " + errorName, m.Message, m.StackTrace);
                 throw new Exception(errorName, m);
             }
-            return sucsees;
+            return success;
         }
 
         private void ReCreateVSSHelper()
@@ -206,11 +206,11 @@ namespace DalnoVan.ExchangeVSS
 
             if (EnabledEnhancedVss)
             {
-                DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { "" }, "Windows Enhanced VSS");
+                DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.Trace, new Object[] { "" }, "Windows Enhanced VSS");
             }
             else
             {
-                DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { "" }, "Windows Reduced VSS");
+                DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.Trace, new Object[] { "" }, "Windows Reduced VSS");
             }
             helper = new VssXpWrapper();
         }
@@ -234,7 +234,7 @@ namespace DalnoVan.ExchangeVSS
             }
             catch (Exception m)
             {
-                DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { }, "VSS_ERROR: Mapping the drives", m.Message, m.StackTrace);
+                DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.Trace, new Object[] { }, "VSS_ERROR: Mapping the drives", m.Message, m.StackTrace);
                 throw new Exception("VSS_ERROR: Mapping the drives", m);
             }
         }
@@ -245,7 +245,7 @@ namespace DalnoVan.ExchangeVSS
         /// <returns></returns>
         public static bool IsVssServiceRunning()
         {
-            DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { "" }, "");
+            DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.Trace, new Object[] { "" }, "");
             bool isVssServiceRunning = false;
             if (IsVssEnabled)
             {
@@ -298,7 +298,7 @@ namespace DalnoVan.ExchangeVSS
         /// <returns></returns>
         public static bool StopVssService(bool waitForStop)
         {
-            DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { "" }, "");
+            DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.Trace, new Object[] { "" }, "");
             bool returnResult = false;
 
             ServiceController vssService = GetVssService();
@@ -337,7 +337,7 @@ namespace DalnoVan.ExchangeVSS
 
                 if (loopCounter > maxWaitTimes)
                 {
-                    DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { }, 
+                    DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.Trace, new Object[] { }, 
                                                 "VSS_Required status not reached - " + requiredStatus +" Current statis is - "+ service.Status);
                     returnResult = false;
                     break;
@@ -368,7 +368,7 @@ namespace DalnoVan.ExchangeVSS
         /// <returns></returns>
         public static bool StartVssService()
         {
-            DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { "" }, "VSS Trying to start the VSS service");
+            DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.Trace, new Object[] { "" }, "VSS Trying to start the VSS service");
             ServiceController vssService = GetVssService();
             bool returnResult = false;
 
@@ -383,11 +383,11 @@ namespace DalnoVan.ExchangeVSS
             if (vssService != null)
             {
                 returnResult = WaitForStatus(vssService, ServiceControllerStatus.Running);
-                DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { "" }, "VSS Start checking if the service is running");
+                DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.Trace, new Object[] { "" }, "VSS Start checking if the service is running");
 
             }
 
-            DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { "" }, "VSS Service is now running: " + returnResult);
+            DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.Trace, new Object[] { "" }, "VSS Service is now running: " + returnResult);
             return returnResult;
         }
 
@@ -438,11 +438,11 @@ namespace DalnoVan.ExchangeVSS
         /// <summary>
         /// Function to Release a Vss Volume specified.
         /// </summary>
-        /// <param name="sucsees">Success flag passed to the VSS helper on release</param>
+        /// <param name="success">Success flag passed to the VSS helper on release</param>
         /// <returns>True if success else False.</returns>
-        public bool ReleaseVssVolume(bool sucsees)
+        public bool ReleaseVssVolume(bool success)
         {
-            DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { sucsees }, "");
+            DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.Trace, new Object[] { success }, "");
             bool returnResult = false;
             UInt64 lhResult = 0;
             String errorName = "";
@@ -450,12 +450,12 @@ namespace DalnoVan.ExchangeVSS
             {
 
 
-                lhResult = helper.ReleaseVssVolume(sucsees);
+                lhResult = helper.ReleaseVssVolume(success);
 
                 errorName = CheckError(lhResult);
                 if (errorName != "")
                 {
-                    DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { sucsees }, "Thread name: " + Thread.CurrentThread.Name + " VSS_ERROR: " + errorName);
+                    DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.Trace, new Object[] { success }, "Thread name: " + Thread.CurrentThread.Name + " VSS_ERROR: " + errorName);
                     throw new Exception(errorName);
                 }
 
@@ -463,7 +463,7 @@ namespace DalnoVan.ExchangeVSS
             }
             catch (Exception m)
             {
-                DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { sucsees }, "Thread name: " + Thread.CurrentThread.Name + " VSS_ERROR: " + errorName, m.Message, m.StackTrace);
+                DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.Trace, new Object[] { success }, "Thread name: " + Thread.CurrentThread.Name + " VSS_ERROR: " + errorName, m.Message, m.StackTrace);
                 throw new Exception(errorName, m);
             }
 
@@ -476,7 +476,7 @@ namespace DalnoVan.ExchangeVSS
         private void ReleaseVss()
         {
 
-            DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { "" }, "");
+            DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.Trace, new Object[] { "" }, "");
 
             UInt64 lhResult = 0;
             string errorName = "";
@@ -489,12 +489,12 @@ namespace DalnoVan.ExchangeVSS
                 errorName = CheckError(lhResult);
                 if (errorName != "")
                 {                    
-                    DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { "" }, "Thread name: " + Thread.CurrentThread.Name + " VSS_ERROR: " + errorName);
+                    DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.Trace, new Object[] { "" }, "Thread name: " + Thread.CurrentThread.Name + " VSS_ERROR: " + errorName);
                 }
             }
             catch (Exception m)
             {
-                DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { "" }, "Thread name: " + Thread.CurrentThread.Name + " VSS_ERROR: " + errorName, m.Message, m.StackTrace);
+                DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.Trace, new Object[] { "" }, "Thread name: " + Thread.CurrentThread.Name + " VSS_ERROR: " + errorName, m.Message, m.StackTrace);
             }
 
         }
@@ -505,7 +505,7 @@ namespace DalnoVan.ExchangeVSS
         /// <param name="volumename">Volume.</param>
         private void MapVssVolumeToDrive(string volumename)
         {
-            DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Trace, new Object[] { volumename }, "");
+            DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.Trace, new Object[] { volumename }, "");
             char driveLetter = 'Z';
             while (IsDriveFree(driveLetter + ":") == false)
             {

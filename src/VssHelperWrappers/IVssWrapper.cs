@@ -19,7 +19,7 @@ namespace DalnoVan.VssHelperWrappers
 
         uint CreateVssVolume();
 
-        bool GetCurrentVolume(ref string orginalVolume, ref string vssVolume);
+        bool GetCurrentVolume(ref string originalVolume, ref string vssVolume);
 
         bool NextVolume();
 
